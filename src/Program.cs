@@ -14,7 +14,7 @@ namespace TorleRel
         [STAThread]
         static void Main(string[] args)
         {
-            string errorLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bridge_debug.log");
+            string debugLogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bridge_debug.log");
             try
             {
                 // These three calls run before logging and the crash handler, so a helper or
@@ -22,7 +22,7 @@ namespace TorleRel
                 if (BridgeUpdateTransaction.TryRunHelper(args)) return;
                 BridgeUpdateTransaction.ConfigureTrial(args);
                 if (BridgeUpdateTransaction.ShouldDeferLaunch(args)) return;
-                File.AppendAllText(errorLogPath, "[" + DateTime.Now.ToString("HH:mm:ss") + "] Main starting...\r\n");
+                File.AppendAllText(debugLogPath, "[" + DateTime.Now.ToString("HH:mm:ss") + "] Main starting...\r\n");
                 AppDomain.CurrentDomain.UnhandledException += (s, e) => {
                     try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bridge_crash.log"), e.ExceptionObject.ToString()); } catch { }
                 };
@@ -106,7 +106,7 @@ namespace TorleRel
                     BridgeProcessCleanup.Start(AppDomain.CurrentDomain.BaseDirectory, AdbProvider.ResolveAdb());
 
                     // --- รันแอพแบบพื้นหลัง (Invisible Background Runner) ---
-                    File.AppendAllText(errorLogPath, "[" + DateTime.Now.ToString("HH:mm:ss") + "] Launching BridgeAppContext...\r\n");
+                    File.AppendAllText(debugLogPath, "[" + DateTime.Now.ToString("HH:mm:ss") + "] Launching BridgeAppContext...\r\n");
                     Application.Run(new BridgeAppContext(args));
                 }
             }
@@ -129,13 +129,13 @@ namespace TorleRel
                 string hwid = HardwareIdProvider.GetHardwareId();
 
                 // 1. ตรวจจับ SERVER_URL.txt
-                string server1Path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SERVER_URL.txt");
-                if (System.IO.File.Exists(server1Path))
+                string serverUrlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SERVER_URL.txt");
+                if (System.IO.File.Exists(serverUrlPath))
                 {
                     // The URL source order gives later sources priority: default, then
                     // SERVER_URL.txt, then the config file, then a first argument starting with
                     // "http".
-                    string content = System.IO.File.ReadAllText(server1Path).Trim();
+                    string content = System.IO.File.ReadAllText(serverUrlPath).Trim();
                     if (content.StartsWith("http", StringComparison.OrdinalIgnoreCase)) appUrl = content;
                 }
 
