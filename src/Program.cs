@@ -130,20 +130,20 @@ namespace TorleRel
 
                 // 1. ตรวจจับ SERVER_URL.txt
                 string serverUrlPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SERVER_URL.txt");
-                if (System.IO.File.Exists(serverUrlPath))
+                if (File.Exists(serverUrlPath))
                 {
                     // The URL source order gives later sources priority: default, then
                     // SERVER_URL.txt, then the config file, then a first argument starting with
                     // "http".
-                    string content = System.IO.File.ReadAllText(serverUrlPath).Trim();
+                    string content = File.ReadAllText(serverUrlPath).Trim();
                     if (content.StartsWith("http", StringComparison.OrdinalIgnoreCase)) appUrl = content;
                 }
 
                 // 2. ตรวจจับ .bridge_config.json
                 string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".bridge_config.json");
-                if (System.IO.File.Exists(configPath))
+                if (File.Exists(configPath))
                 {
-                    string configJson = System.IO.File.ReadAllText(configPath);
+                    string configJson = File.ReadAllText(configPath);
                     var mApp = System.Text.RegularExpressions.Regex.Match(configJson, "\"(?:appUrl|webUrl)\"\\s*:\\s*\"([^\"]+)\"");
                     if (mApp.Success) appUrl = mApp.Groups[1].Value.Trim();
                 }
